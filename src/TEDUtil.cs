@@ -1,0 +1,23 @@
+using System;
+using System.Text;
+
+namespace TEDDLL
+{
+    internal class TEDUtil
+    {
+        /// <summary>
+        /// Returns prefix followed by the UTF-8 bytes of data; the prefix is not adjusted to the
+        /// encoded length.
+        /// </summary>
+        public static byte[] ToByteArray(byte[] prefix, string data)
+        {
+            byte[] dataBytes = Encoding.UTF8.GetBytes(data);
+            byte[] newBytes = new byte[prefix.Length + dataBytes.Length];
+
+            Buffer.BlockCopy(prefix, 0, newBytes, 0, prefix.Length);
+            Buffer.BlockCopy(dataBytes, 0, newBytes, prefix.Length, dataBytes.Length);
+
+            return newBytes;
+        }
+    }
+}
