@@ -58,8 +58,7 @@ namespace TEDDLL
         }
 
         /// <summary>
-        /// LEN is the character count, but the payload is UTF-8, so non-ASCII text makes LEN
-        /// smaller than the bytes sent; lengths above 255 wrap.
+        /// LEN is the byte count of the UTF-8 payload; lengths above 255 wrap.
         /// </summary>
         public void DisplaySend(string ip, string data)
         {
@@ -103,6 +102,8 @@ namespace TEDDLL
 
         public void ListAdd(string ip, string data)
         {
+            if (data.Length > MAX_ITEM_LIST_SIZE) data = data.Substring(0, MAX_ITEM_LIST_SIZE);
+            socket.Send(ip, TEDUtil.ToByteArray(new byte[] { 0x12, 0x00, 0x00, (byte) data.Length }, data));
         }
 
         public void HeaderOn(string ip)

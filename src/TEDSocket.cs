@@ -10,6 +10,8 @@ namespace TEDDLL
         private int broadcastPort;
         private Socket sender = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
         private TEDSocketListener listener = null;
+        private UdpClient dataReceiver;
+        private UdpClient broadcastReceiver;
         private bool stop = false;
 
         private TEDSocket()
@@ -25,6 +27,8 @@ namespace TEDDLL
 
         public void Start()
         {
+            broadcastReceiver = new UdpClient(broadcastPort);
+            dataReceiver = new UdpClient(dataPort);
             StartBroadcastReceiver();
             StartDataReceiver();
         }
@@ -33,12 +37,9 @@ namespace TEDDLL
         {
             Task.Run(() =>
             {
-                // Each receiver binds its own port; an occupied port makes the task fail without
-                // reaching the caller.
-                using (UdpClient receiver = new UdpClient(dataPort))
+                using (UdpClient receiver = dataReceiver)
                 {
-                    // Receive blocks, so the stop flag is only seen after the next datagram
-                    // arrives on this port.
+                    // Receive blocks until a datagram arrives or Stop closes the receiver.
                     while (!stop)
                     {
                         IPEndPoint ip = new IPEndPoint(IPAddress.Any, 0);
@@ -56,7 +57,7 @@ namespace TEDDLL
         {
             Task.Run(() =>
             {
-                using (UdpClient receiver = new UdpClient(broadcastPort))
+                using (UdpClient receiver = broadcastReceiver)
                 {
                     while (!stop)
                     {
@@ -74,8 +75,10 @@ namespace TEDDLL
 
         public void Stop()
         {
-            // Does not close the receivers; each loop exits only after one more datagram.
+            // Closing the receivers ends each blocked Receive and frees both ports.
             stop = true;
+            broadcastReceiver.Close();
+            dataReceiver.Close();
         }
 
         public void Send(string ip, byte[] data)

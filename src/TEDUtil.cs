@@ -6,8 +6,8 @@ namespace TEDDLL
     internal class TEDUtil
     {
         /// <summary>
-        /// Returns prefix followed by the UTF-8 bytes of data; the prefix is not adjusted to the
-        /// encoded length.
+        /// Returns prefix followed by the UTF-8 bytes of data; the last prefix byte (LEN) is set to
+        /// the encoded length.
         /// </summary>
         public static byte[] ToByteArray(byte[] prefix, string data)
         {
@@ -15,6 +15,7 @@ namespace TEDDLL
             byte[] newBytes = new byte[prefix.Length + dataBytes.Length];
 
             Buffer.BlockCopy(prefix, 0, newBytes, 0, prefix.Length);
+            newBytes[prefix.Length - 1] = (byte) dataBytes.Length;
             Buffer.BlockCopy(dataBytes, 0, newBytes, prefix.Length, dataBytes.Length);
 
             return newBytes;
