@@ -77,8 +77,8 @@ namespace TEDDLL
         {
             // Closing the receivers ends each blocked Receive and frees both ports.
             stop = true;
-            broadcastReceiver.Close();
-            dataReceiver.Close();
+            broadcastReceiver?.Close();
+            dataReceiver?.Close();
         }
 
         public void Send(string ip, byte[] data)
