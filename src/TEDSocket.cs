@@ -27,6 +27,7 @@ namespace TEDDLL
 
         public void Start()
         {
+            stop = false;
             broadcastReceiver = new UdpClient(broadcastPort);
             dataReceiver = new UdpClient(dataPort);
             StartBroadcastReceiver();
@@ -45,7 +46,7 @@ namespace TEDDLL
                         IPEndPoint ip = new IPEndPoint(IPAddress.Any, 0);
                         byte[] data = receiver.Receive(ref ip);
                         string ipAddress = ip.Address.ToString();
-                        if (listener != null)
+                        if (listener != null && !stop)
                         {
                             listener.OnSocketReceive(ipAddress, dataPort, data);
                         }
@@ -64,7 +65,7 @@ namespace TEDDLL
                         IPEndPoint ip = new IPEndPoint(IPAddress.Any, 0);
                         byte[] data = receiver.Receive(ref ip);
                         string ipAddress = ip.Address.ToString();
-                        if (listener != null)
+                        if (listener != null && !stop)
                         {
                             listener.OnSocketReceive(ipAddress, broadcastPort, data);
                         }
@@ -75,7 +76,8 @@ namespace TEDDLL
 
         public void Stop()
         {
-            // Closing the receivers ends each blocked Receive and frees both ports.
+            // Closing the receivers ends each blocked Receive and frees both ports; what that Receive
+            // returns is not reported, and Start clears stop again.
             stop = true;
             broadcastReceiver?.Close();
             dataReceiver?.Close();

@@ -120,6 +120,12 @@ namespace TEDDLL.Tests
             TED again = new TED(recorder, 47131, 47132);
             again.Start();
             again.Stop();
+            ted.Start();
+            SendTo(47131, 0x01, 0, 2, 1, 0x62);
+            Assert.Equal("receive " + IP + " b", recorder.Next());
+            // Stop ends the waiting receives and reports nothing of them.
+            ted.Stop();
+            Assert.Null(recorder.Next(300));
         }
     }
 }
